@@ -243,13 +243,13 @@ namespace StfEdit
                 return;
 
             // This is reached only after the id was found, so the count is at least one here.
-            // Every entry with a matching id is dropped, yet the count drops by one.
+            // Only the first match, the one found above, is dropped.
             string_struct[] tmp_strings = new string_struct[m_totalstrings - 1];
             int tmp_id = 0;
 
             for (int i = 0; i < m_totalstrings; i++)
             {
-                if (m_strings[i].string_id != string_id)
+                if (i != array_index)
                 {
                     tmp_strings[tmp_id].string_id = m_strings[i].string_id;
                     tmp_strings[tmp_id].string_name = m_strings[i].string_name;
