@@ -116,13 +116,9 @@ namespace StfEdit
                 uint length = m_br.ReadUInt32();
 
                 byte[] tmp_buffer = m_br.ReadBytes((int)length * 2);       //2 bytes per char
-                // Values are read as two-byte characters and narrowed to ASCII, so any character
-                // outside ASCII comes back as the encoder's replacement character rather than its
-                // original value.
-                byte[] ascii_buffer = Encoding.Convert(unicode, ascii, tmp_buffer);
-
+                // Values are read as two-byte (UTF-16) characters and kept as they are.
                 m_strings[i].string_id = string_id;
-                m_strings[i].string_value = Encoding.ASCII.GetString(ascii_buffer);
+                m_strings[i].string_value = unicode.GetString(tmp_buffer);
             }
         }
 
@@ -167,8 +163,7 @@ namespace StfEdit
                 // bytes, so "abc" is written as 3 followed by 6 bytes.
                 m_bw.Write((uint)m_strings[i].string_value.Length);
 
-                byte[] ascii_array = Encoding.ASCII.GetBytes(m_strings[i].string_value);
-                byte[] unicode_array = Encoding.Convert(ascii, unicode, ascii_array);
+                byte[] unicode_array = unicode.GetBytes(m_strings[i].string_value);
                 m_bw.Write(unicode_array);
             }
         }

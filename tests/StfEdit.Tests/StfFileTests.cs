@@ -88,12 +88,14 @@ public class StfFileTests : IDisposable
     public void Read_matches_names_to_entries_by_id()
     {
         string path = temp_path();
-        File.WriteAllBytes(path, stf_bytes(7, true, (5, "first", "one"), (9, "second", "two")));
+        File.WriteAllBytes(path, stf_bytes(7, true, (5, "first", "one"), (9, "second", "zwei \u00fc\u20ac")));
 
         var stf = open(path);
         Assert.Equal(7u, stf.get_nextindex());
-        Assert.Equal(new (uint, string, string)[] { (5, "first", "one"), (9, "second", "two") }, entries(stf));
+        Assert.Equal(new (uint, string, string)[] { (5, "first", "one"), (9, "second", "zwei \u00fc\u20ac") }, entries(stf));
+        stf.write_file();
         stf.close_file();
+        Assert.Equal(stf_bytes(7, false, (5, "first", "one"), (9, "second", "zwei \u00fc\u20ac")), File.ReadAllBytes(path));
     }
 
     [Fact]
