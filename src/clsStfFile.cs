@@ -240,16 +240,16 @@ namespace StfEdit
             // This is reached only after the id was found, so the count is at least one here.
             // Only the first match, the one found above, is dropped.
             string_struct[] tmp_strings = new string_struct[m_totalstrings - 1];
-            int tmp_id = 0;
+            int tmp_index = 0;
 
             for (int i = 0; i < m_totalstrings; i++)
             {
                 if (i != array_index)
                 {
-                    tmp_strings[tmp_id].string_id = m_strings[i].string_id;
-                    tmp_strings[tmp_id].string_name = m_strings[i].string_name;
-                    tmp_strings[tmp_id].string_value = m_strings[i].string_value;
-                    tmp_id++;
+                    tmp_strings[tmp_index].string_id = m_strings[i].string_id;
+                    tmp_strings[tmp_index].string_name = m_strings[i].string_name;
+                    tmp_strings[tmp_index].string_value = m_strings[i].string_value;
+                    tmp_index++;
                 }
             }
 
@@ -271,19 +271,19 @@ namespace StfEdit
         /// The argument is a position in the array, not a string id. Valid range is 0 to
         /// get_num_files()-1.
         /// </summary>
-        public uint get_string_id(uint array_string_id)
+        public uint get_string_id(uint array_index)
         {
-            return m_strings[array_string_id].string_id;
+            return m_strings[array_index].string_id;
         }
         
-        public string get_string_name(uint array_string_id)
+        public string get_string_name(uint array_index)
         {
-            return m_strings[array_string_id].string_name;
+            return m_strings[array_index].string_name;
         }
         
-        public string get_string_value(uint array_string_id)
+        public string get_string_value(uint array_index)
         {
-            return m_strings[array_string_id].string_value;
+            return m_strings[array_index].string_value;
         }
 
     };
