@@ -129,7 +129,7 @@ namespace StfEdit
                 uint string_id = m_br.ReadUInt32();
                 uint length = m_br.ReadUInt32();
 
-                string ascii_text = Encoding.ASCII.GetString(m_br.ReadBytes((int)length));
+                string ascii_text = ascii.GetString(m_br.ReadBytes((int)length));
                 // Names are matched to entries by id, not by position, so the name block may list
                 // ids in any order. An id with no matching entry gives UInt32.MaxValue here, which
                 // cannot be used as an index into the array.
@@ -174,7 +174,7 @@ namespace StfEdit
             {
                 m_bw.Write(m_strings[i].string_id);
                 m_bw.Write((uint)m_strings[i].string_name.Length);
-                byte[] ascii_array = Encoding.ASCII.GetBytes(m_strings[i].string_name);
+                byte[] ascii_array = ascii.GetBytes(m_strings[i].string_name);
                 m_bw.Write(ascii_array);
             }
         }
